@@ -60,7 +60,6 @@ namespace Jalnevia.Scheduler
         {
             using (WebClient wc = new WebClient())
             {
-                wc.Headers.Add(HttpRequestHeader.Connection, "Close");
                 try
                 {
                     message = wc.DownloadString(host + "?action=trigger&name=" + UriHelper.UrlEncode(name, Encoding.UTF8));
