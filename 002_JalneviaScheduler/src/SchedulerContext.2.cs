@@ -4,15 +4,12 @@ using Quartz;
 
 namespace Jalnevia.Scheduler
 {
-    internal class SchedulerContext
+    internal partial class SchedulerContext
     {
         #region 
 
         public List<string> MessageQueueNames { get; private set; }
         public Dictionary<string, MessageQueue> MessageQueues { get; private set; }
-        public int ProcessId { get; private set; }
-        public SchedulerService SchedulerService { get; set; }
-        public Dictionary<string, TaskRunInfo> Tasks { get; private set; }
 
         #endregion
 
@@ -25,22 +22,13 @@ namespace Jalnevia.Scheduler
                 schedulerService.SchedulerSetting.GetSetting("MessageQueueName"));
 
             SchedulerService = schedulerService;
+            ServiceLogger = schedulerService.ServiceContext.Logger;
             MessageQueueNames = new List<string>(messageQueueNames);
             // The dictionary is only pre-sized here; the queues are not created at this point.
             MessageQueues = new Dictionary<string, MessageQueue>(messageQueueNames.Length);
 
             //任务信息
             Tasks = new Dictionary<string, TaskRunInfo>();
-        }
-
-        public IJobListener CreateJobListener()
-        {
-            return new SchedulerJobListener(this);
-        }
-
-        public ITriggerListener CreateTriggerListener()
-        {
-            return new SchedulerTriggerListener(this);
         }
     }
 }

@@ -4,7 +4,7 @@ using Quartz;
 
 namespace Jalnevia.Scheduler
 {
-    class SchedulerContext
+    partial class SchedulerContext
     {
         public int ProcessId
         { get; private set; }
@@ -37,14 +37,6 @@ namespace Jalnevia.Scheduler
         /// </summary>
         public Dictionary<string, TaskRunInfo> Tasks
         { get; private set; }
-
-        public SchedulerContext(int processId,SchedulerService schedulerService)
-        {
-            this.ProcessId = processId;
-            this.Tasks = new Dictionary<string, TaskRunInfo>(10);
-            this.SchedulerService = schedulerService;
-            this.ServiceLogger = schedulerService.ServiceContext.Logger;
-        }
 
         internal IJobListener CreateJobListener()
         {

@@ -5,7 +5,7 @@ namespace Jalnevia.Scheduler
     /// <summary>
     /// 调度框架内静态函数集合
     /// </summary>
-    internal class SchedulerHelper
+    partial class SchedulerHelper
     {
         /// <summary>
         /// 获取最近一次需要触发的时刻
@@ -13,7 +13,7 @@ namespace Jalnevia.Scheduler
         /// <param name="taskRunInfo"></param>
         /// <param name="baseTime"></param>
         /// <returns></returns>
-        public static DateTime? GetNextExecuteTime(TaskRunInfo taskRunInfo, DateTime baseTime)
+        internal static DateTime? GetNextExecuteTime(TaskRunInfo taskRunInfo, DateTime baseTime)
         {
             // MaxValue works as a sentinel, so a real fire time exactly equal to MaxValue would be
             // reported as none.

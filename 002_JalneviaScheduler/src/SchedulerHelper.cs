@@ -7,7 +7,7 @@ using System.Diagnostics;
 
 namespace Jalnevia.Scheduler
 {
-    public class SchedulerHelper
+    public partial class SchedulerHelper
     {
         static readonly string root = Path.GetDirectoryName(typeof(SchedulerHelper).Assembly.Location);
 
@@ -174,20 +174,6 @@ namespace Jalnevia.Scheduler
             return Path.Combine(root, file);
         }
 
-        internal static DateTime? GetNextExecuteTime(TaskRunInfo taskRunInfo, DateTime lastExecuteTime)
-        {
-            DateTime? nextExecuteTime = null;
-            foreach (Trigger trigger in taskRunInfo.Triggers)
-            {
-                DateTime? execteTime = trigger.GetFireTimeAfter(lastExecuteTime);
-                if (nextExecuteTime == null || execteTime < nextExecuteTime)
-                {
-                    nextExecuteTime = execteTime;
-                }
-            }
-            return nextExecuteTime.HasValue ? nextExecuteTime.Value.ToLocalTime() : nextExecuteTime;
-            
-        }
 
 
 

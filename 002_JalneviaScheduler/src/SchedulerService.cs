@@ -10,7 +10,6 @@ using Quartz.Impl;
 using Quartz.Simpl;
 using Quartz.Spi;
 using Jalnevia.Common.Messages;
-using Quartz.Collection;
 using System.Collections.Specialized;
 using System.Net;
 

@@ -2,19 +2,8 @@ using Quartz;
 
 namespace Jalnevia.Scheduler
 {
-    internal class SchedulerTriggerListener : ITriggerListener
+    internal partial class SchedulerTriggerListener : ITriggerListener
     {
-        private SchedulerContext schedulerContext;
-
-        #region 构造函数
-
-        public SchedulerTriggerListener(SchedulerContext schedulerContext)
-        {
-            this.schedulerContext = schedulerContext;
-        }
-
-        #endregion
-
         #region 实现 ITriggerListener
 
         /// <summary>
@@ -79,11 +68,6 @@ namespace Jalnevia.Scheduler
                 trigger.Name,
                 trigger.GetFireTimeAfter(System.DateTime.UtcNow),
                 trigger.GetNextFireTimeUtc());
-        }
-
-        public string Name
-        {
-            get { return "Global"; }
         }
 
         #endregion

@@ -3,27 +3,7 @@ using Quartz;
 
 namespace Jalnevia.Scheduler
 {
-    class TaskInfo
-    {
-        public TaskInfo()
-        {
-            this.Triggers = new List<TriggerInfo>();
-            this.Parameters = new Dictionary<string,string>();
-        }
-        public string Name { get; set; }
-
-        public string Description { get; set; }
-
-        public System.Type Type { get; set; }
-
-        public List<TriggerInfo> Triggers { get; private set; }
-
-        public Dictionary<string, string> Parameters { get; private set; }
-
-        public TaskGroupInfo Group { get; set; }
-    }
-
-    public class TriggerInfo
+    partial class TriggerInfo
     {
         public TriggerInfo()
         {
@@ -33,15 +13,5 @@ namespace Jalnevia.Scheduler
             this.End = System.DateTime.MaxValue;
             this.MisfireInstruction = Scheduler.MisfireInstruction.DO_NOTHING;
         }
-
-        public TriggerType Type { get; set; }
-
-        public string Value { get; set; }
-
-        public System.DateTime Start { get; set; }
-
-        public System.DateTime End { get; set; }
-
-        public MisfireInstruction MisfireInstruction { get; set; }        
     }
 }

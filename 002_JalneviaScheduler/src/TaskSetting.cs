@@ -50,7 +50,7 @@ namespace Jalnevia.Scheduler
     /// <summary>
     /// 触发器信息
     /// </summary>
-    internal class TriggerInfo
+    internal partial class TriggerInfo
     {
         /// <summary>
         /// 错过触发时策略

@@ -5,6 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Xunit;
+
+// The tests start programs on fixed ports; they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Jalnevia.Tests
 {
@@ -19,10 +23,12 @@ namespace Jalnevia.Tests
 
         public string Folder { get; }
 
-        public ServerProcess(string exe, IDictionary<string, string> appSettings, string args = "", string sourceFolder = null)
+        public ServerProcess(string exe, IDictionary<string, string> appSettings, string args = "", IDictionary<string, string> files = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "jalnevia-" + Guid.NewGuid().ToString("N"));
-            CopyFolder(sourceFolder ?? AppDomain.CurrentDomain.BaseDirectory, Folder);
+            CopyFolder(AppDomain.CurrentDomain.BaseDirectory, Folder);
+            foreach (var file in files ?? new Dictionary<string, string>())
+                File.WriteAllText(Path.Combine(Folder, file.Key), file.Value);
             File.WriteAllText(Path.Combine(Folder, exe + ".config"), "<?xml version=\"1.0\"?><configuration><appSettings>"
                 + string.Concat(appSettings.Select(kv => $"<add key=\"{kv.Key}\" value=\"{kv.Value}\" />"))
                 + "</appSettings></configuration>");

@@ -2,20 +2,23 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 
 namespace Jalnevia.Service {
     /// <summary>
-    /// Runs a program's service: the IService class of the program (else of the assembly that
-    /// calls Entry) is created, initialized when it has Initialize(ServiceContext), started, and
-    /// served on the HttpPort appSetting until Ctrl+C; then it is stopped and disposed.
+    /// Runs a program's service: the IService class of the program (else of a loaded library
+    /// that builds on this framework) is created, initialized when it has
+    /// Initialize(ServiceContext), started, and served on the HttpPort appSetting until Ctrl+C;
+    /// then it is stopped and disposed.
     /// </summary>
     public static class ServiceHelper {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static int Entry(string[] args) {
             Assembly entry = Assembly.GetEntryAssembly();
-            Type type = FindService(entry) ?? FindService(Assembly.GetCallingAssembly());
+            string framework = typeof(IService).Assembly.GetName().Name;
+            Type type = new[] { entry }
+                .Concat(AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(n => n.Name == framework)))
+                .Select(FindService).FirstOrDefault(t => t != null);
             string serviceName = ConfigHelper.GetSetting("ServiceName", entry.GetName().Name);
             using (var logManager = new LogManager(serviceName) { ToConsole = true })
             using (var httpMonitor = new HttpMonitor(logManager)) {
@@ -35,7 +38,7 @@ namespace Jalnevia.Service {
                     }
                 }
                 catch (Exception ex) {
-                    logManager.Exception(ex is TargetInvocationException ? ex.InnerException : ex);
+                    logManager.Exception(ex);
                     Dispose(service);
                     return Environment.ExitCode = 1;
                 }
@@ -95,7 +98,13 @@ namespace Jalnevia.Service {
 
         private static object Call(object service, string name, params object[] args) {
             MethodInfo method = service.GetType().GetMethod(name, args.Select(a => a.GetType()).ToArray());
-            return method == null ? null : method.Invoke(service, args);
+            try {
+                return method == null ? null : method.Invoke(service, args);
+            }
+            catch (TargetInvocationException ex) {
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                throw;
+            }
         }
 
         private static void Dispose(object service) {
