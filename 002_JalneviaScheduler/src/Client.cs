@@ -43,7 +43,7 @@ namespace Jalnevia.Scheduler
             }
             using (MessageQueue queue = new MessageQueue(queuePath))
             {
-                queue.Formatter = new XmlMessageFormatter(new Type[] { typeof(Dictionary<string, string>) });
+                queue.Formatter = new BinaryMessageFormatter();
                 queue.Send(p);
             }
             

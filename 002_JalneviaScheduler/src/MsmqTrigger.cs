@@ -22,8 +22,7 @@ namespace Jalnevia.Scheduler
             for(int i=0;i<len;i++)
             {
                 messageQueues[i] = new MessageQueue(paths[i]);
-                messageQueues[i].ReceiveCompleted += new ReceiveCompletedEventHandler(MessageReceiveCompleted);
-                messageQueues[i].BeginReceive(MessageQueue.InfiniteTimeout,messageQueues[i]);
+                messageQueues[i].BeginReceive(MessageQueue.InfiniteTimeout,messageQueues[i],MessageReceiveCompleted);
             }
 
         }
@@ -32,14 +31,14 @@ namespace Jalnevia.Scheduler
 
         SchedulerService schedulerService;
 
-        void MessageReceiveCompleted(object sender, ReceiveCompletedEventArgs e)
+        void MessageReceiveCompleted(IAsyncResult asyncResult)
         {
-            MessageQueue queue = e.AsyncResult.AsyncState as MessageQueue;
+            MessageQueue queue = asyncResult.AsyncState as MessageQueue;
             Message message = null;
             Dictionary<string, string> jobparameters = null;
             try
             {
-                message = queue.EndReceive(e.AsyncResult);
+                message = queue.EndReceive(asyncResult);
             }
             catch (Exception ex)
             {                
@@ -56,7 +55,7 @@ namespace Jalnevia.Scheduler
                     }
                     try
                     {
-                        queue.BeginReceive(MessageQueue.InfiniteTimeout, queue);
+                        queue.BeginReceive(MessageQueue.InfiniteTimeout, queue, MessageReceiveCompleted);
                         break;
                     }
                     catch(Exception ex)
@@ -70,7 +69,7 @@ namespace Jalnevia.Scheduler
             {
                 try
                 {
-                    message.Formatter = new XmlMessageFormatter(new Type[] { typeof(System.Collections.Generic.Dictionary<string, string>) });
+                    message.Formatter = new BinaryMessageFormatter();
                     jobparameters = (System.Collections.Generic.Dictionary<string, string>)message.Body;
                 }
                 catch (Exception ex)

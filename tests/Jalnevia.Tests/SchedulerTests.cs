@@ -29,8 +29,8 @@ namespace Jalnevia.Tests
         public static string Task(string name, string trigger, string key, string value, string type = SampleTask) =>
             $"<task name=\"{name}\" type=\"{type}\"><parameters><parameter key=\"{key}\" value=\"{WebUtility.HtmlEncode(value)}\" /></parameters><triggers>{trigger}</triggers></task>";
 
-        public static ServerProcess Start(string tasks, string args = "") => new ServerProcess(Host,
-            new Dictionary<string, string> { ["HttpPort"] = "18090", ["TriggerQueuePaths"] = "" }, args,
+        public static ServerProcess Start(string tasks, string args = "", string queuePaths = "") => new ServerProcess(Host,
+            new Dictionary<string, string> { ["HttpPort"] = "18090", ["TriggerQueuePaths"] = queuePaths }, args,
             new Dictionary<string, string> { [Path.Combine("Config", "Scheduler.config")] = "<configuration><settings /><tasks><group description=\"Tests\">" + tasks + "</group></tasks></configuration>" });
 
         public SchedulerFixture()

@@ -52,6 +52,9 @@ namespace Jalnevia.Service {
                 }
                 logManager.Message.WriteTimeLine("{0} stopped", serviceName);
             }
+            // Threads that libraries leave running, such as the receivers and connections of
+            // Mono's message queues, must not keep the stopped service's process alive.
+            Environment.Exit(0);
             return 0;
         }
 
