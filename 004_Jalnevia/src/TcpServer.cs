@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -26,6 +27,20 @@ namespace Jalnevia {
                 }
             }) { IsBackground = true }.Start();
             return listener;
+        }
+
+        /// <summary>
+        /// Reads exactly count bytes; null when the stream ends first.
+        /// </summary>
+        internal static byte[] ReadBytes(Stream stream, int count) {
+            byte[] buffer = new byte[count];
+            for (int read = 0, n; read < count; read += n) {
+                n = stream.Read(buffer, read, count - read);
+                if (n == 0) {
+                    return null;
+                }
+            }
+            return buffer;
         }
     }
 }

@@ -43,26 +43,12 @@ namespace Jalnevia.Cs {
         /// Returns null when the other side closed the connection before a frame began.
         /// </summary>
         internal static object ReadFrame(Stream stream) {
-            byte[] length = ReadBytes(stream, 4);
+            byte[] length = TcpServer.ReadBytes(stream, 4);
             if (length == null) {
                 return null;
             }
-            byte[] data = ReadBytes(stream, BitConverter.ToInt32(length, 0));
-            if (data == null) {
-                throw new EndOfStreamException();
-            }
+            byte[] data = TcpServer.ReadBytes(stream, BitConverter.ToInt32(length, 0)) ?? throw new EndOfStreamException();
             return DefaultInstance.Deserialize(typeof(object), data);
-        }
-
-        private static byte[] ReadBytes(Stream stream, int count) {
-            byte[] buffer = new byte[count];
-            for (int read = 0, n; read < count; read += n) {
-                n = stream.Read(buffer, read, count - read);
-                if (n == 0) {
-                    return null;
-                }
-            }
-            return buffer;
         }
     }
 }

@@ -80,13 +80,7 @@ namespace Jalnevia.Service {
             string body = "";
             int length;
             if (int.TryParse(headers["Content-Length"], out length) && length > 0) {
-                byte[] data = new byte[length];
-                for (int read = 0, n; read < length; read += n) {
-                    if ((n = stream.Read(data, read, length - read)) == 0) {
-                        throw new EndOfStreamException();
-                    }
-                }
-                body = Encoding.UTF8.GetString(data);
+                body = Encoding.UTF8.GetString(TcpServer.ReadBytes(stream, length) ?? throw new EndOfStreamException());
             }
             string target = requestLine[1];
             int question = target.IndexOf('?');
@@ -273,13 +267,7 @@ namespace Jalnevia.Service {
         }
 
         private byte[] Read(int count) {
-            byte[] buffer = new byte[count];
-            for (int read = 0, n; read < count; read += n) {
-                if ((n = stream.Read(buffer, read, count - read)) == 0) {
-                    throw new EndOfStreamException();
-                }
-            }
-            return buffer;
+            return TcpServer.ReadBytes(stream, count) ?? throw new EndOfStreamException();
         }
     }
 
