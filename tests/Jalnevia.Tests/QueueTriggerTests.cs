@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using Jalnevia.Scheduler;
 using Xunit;
@@ -18,8 +17,7 @@ namespace Jalnevia.Tests
             using (var host = SchedulerFixture.Start(SchedulerFixture.Task("Queued", "", "greeting", "configured"), "", first + ";" + second))
             {
                 Assert.True(host.WaitFor("started"), host.Output);
-                string log = Path.Combine(host.Folder, "Logs", "Queued.log");
-                Func<string, bool> logged = text => SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllText(log).Contains(text), 20000);
+                Func<string, bool> logged = text => SpinWait.SpinUntil(() => host.Log("Queued").Contains(text), 20000);
 
                 Client.TriggerByQueue(first, "Queued", new Dictionary<string, string> { ["greeting"] = "one" });
                 Assert.True(logged("Queued (Message) says: one"), host.Output);

@@ -38,11 +38,7 @@ namespace Jalnevia.Tests
             Assert.True(Server.WaitFor("started"), Server.Output);
         }
 
-        public string Log(string name)
-        {
-            string path = Path.Combine(Server.Folder, "Logs", name + ".log");
-            return File.Exists(path) ? File.ReadAllText(path) : "";
-        }
+        public string Log(string name) => Server.Log(name);
 
         public void Dispose() => Server.Dispose();
     }
@@ -214,16 +210,13 @@ namespace Jalnevia.Tests
 
     public class SchedulerCommandLineTests
     {
-        static ServerProcess Run(string args, string tasks) =>
-            SchedulerFixture.Start(tasks, args);
-
         const string Tasks = "<task name=\"Once\" type=\"Jalnevia.Scheduler.Host.SampleTask, Jalnevia.Scheduler.Host\"><parameters>"
             + "<parameter key=\"greeting\" value=\"configured\" /><parameter key=\"other\" value=\"kept\" /></parameters></task>";
 
         [Fact]
         public void RunsOneTaskWithOverriddenParametersAndExitsZero()
         {
-            using (var run = Run("/task /name:Once /type:Manual \"/greeting:from the command line\"", Tasks))
+            using (var run = SchedulerFixture.Start(Tasks, "/task /name:Once /type:Manual \"/greeting:from the command line\""))
             {
                 Assert.True(run.WaitForExit(), run.Output);
                 Assert.Equal(0, run.ExitCode);
@@ -238,7 +231,7 @@ namespace Jalnevia.Tests
         [InlineData("/task", "必须包含任务名称参数")]
         public void UnknownOrFailingTaskGivesANonZeroExit(string args, string message)
         {
-            using (var run = Run(args, Tasks))
+            using (var run = SchedulerFixture.Start(Tasks, args))
             {
                 Assert.True(run.WaitForExit(), run.Output);
                 Assert.NotEqual(0, run.ExitCode);
@@ -249,7 +242,7 @@ namespace Jalnevia.Tests
         [Fact]
         public void ATaskTypeThatDoesNotExistStopsTheStart()
         {
-            using (var run = Run("", SchedulerFixture.Task("Bad", "", "k", "v", "No.Such.Task, Nowhere")))
+            using (var run = SchedulerFixture.Start(SchedulerFixture.Task("Bad", "", "k", "v", "No.Such.Task, Nowhere")))
             {
                 Assert.True(run.WaitForExit(), run.Output);
                 Assert.NotEqual(0, run.ExitCode);

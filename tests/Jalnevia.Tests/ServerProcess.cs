@@ -55,9 +55,14 @@ namespace Jalnevia.Tests
             get { lock (output) return output.ToString(); }
         }
 
-        public bool HasExited => process.HasExited;
-
         public int ExitCode => process.ExitCode;
+
+        /// <summary>The program's log of that name (LogManager writes Logs\{name}.log), or "".</summary>
+        public string Log(string name)
+        {
+            string path = Path.Combine(Folder, "Logs", name + ".log");
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
 
         /// <summary>Waits until the output holds text, or the program ends.</summary>
         public bool WaitFor(string text, int seconds = 20)
