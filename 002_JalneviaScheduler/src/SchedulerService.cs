@@ -196,13 +196,10 @@ namespace Jalnevia.Scheduler
         /// </summary>
         public void PauseAll()
         {
-            // The IsPauseAll flag, not the scheduler's state, decides whether PauseAll is called,
-            // so the flag must stay in step with the scheduler.
-            if (!IsPauseAll)
-            {
-                Scheduler.PauseAll();
-                IsPauseAll = true;
-            }
+            // PauseAll is always passed on: a task resumed after an earlier PauseAll leaves the
+            // IsPauseAll flag set while that task runs again.
+            Scheduler.PauseAll();
+            IsPauseAll = true;
             SchedulerServer.SendPauseStatus();
             SchedulerServer.SendAllTaskStatusList();
             Logger.Message.WriteTimeLine("Scheduler Trigger PauseAll.");

@@ -154,6 +154,10 @@ namespace Jalnevia.Tests
 
                 Assert.Equal("ok", Get("?action=pauseall"));
                 feed.Next("Tick", m => (int)m["PauseStatus"] == 1);
+                Assert.Equal("ok", Get("?action=resume&name=Tick"));
+                feed.Next("Tick", m => (int)m["PauseStatus"] == 0);
+                Assert.Equal("ok", Get("?action=pauseall"));
+                feed.Next("Tick", m => (int)m["PauseStatus"] == 1);
                 Assert.Equal("ok", Get("?action=resumeall"));
                 feed.Next("Tick", m => (int)m["PauseStatus"] == 0);
             }
