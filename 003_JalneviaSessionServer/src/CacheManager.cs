@@ -46,7 +46,8 @@ namespace Jalnevia.SessionServer
             {
                 if (hashCodes[i] == hashCode && keys[i] == key)
                 {
-                    if (expires[i] > ts)
+                    //以剩余时间比较，TickCount 回绕（约49.7天）后依然成立
+                    if (expires[i] - ts - 1 < TIMEOUT)
                     {
                         expires[i] = ts + TIMEOUT;
                         return true;
@@ -224,12 +225,12 @@ namespace Jalnevia.SessionServer
             int total = 0;
             for (int i = 0; i < size; i++)
             {
-                if (expires[i] != 0 && ts > expires[i])
+                if (expires[i] != 0 && expires[i] - ts - 1 >= TIMEOUT)
                 {
                     lock (SyncObject)
                     {
                         //重新校验超时时间
-                        if (expires[i] != 0 && ts > expires[i])
+                        if (expires[i] != 0 && expires[i] - ts - 1 >= TIMEOUT)
                         {
                             if (Remove(ids[i], tokens[i])) total++;
                         }

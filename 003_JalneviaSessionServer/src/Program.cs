@@ -202,7 +202,7 @@ namespace Jalnevia.SessionServer
             string ip = "";
             foreach (CacheProperty cacheProperty in list)
             {
-                if (ts >= cacheProperty.Expires)
+                if (cacheProperty.Expires - ts - 1 >= cfgExpires * 1000)
                     ip = "Expired";
                 else
                     ip = ((cacheProperty.Expires - ts) / 1000).ToString();

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using Jalnevia.SessionServer;
@@ -40,6 +41,18 @@ namespace Jalnevia.Tests
             Assert.Equal(1, cache.Set(20000, "t"));
             Assert.True(cache.Refresh(20000, "t"));
             Assert.Equal(10001, cache.Count);
+        }
+
+        [Fact]
+        public void ASessionStaysAliveWhenTheTickCountWrapsBeforeItExpires()
+        {
+            // This Expires carries the expiry past uint's end from now on, as any Expires does
+            // once the machine has run about 49.7 days.
+            uint now = (uint)Environment.TickCount;
+            var cache = new CacheManager((uint.MaxValue - now) / 1000 + 5);
+            cache.Set(1, "t");
+            Assert.True(cache.Refresh(1, "t"));
+            Assert.Equal(0, cache.CleanExpired());
         }
     }
 }
