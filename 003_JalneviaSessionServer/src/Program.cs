@@ -188,11 +188,14 @@ namespace Jalnevia.SessionServer
                 int iindex = HashHelper.GetHashCode(id);
                 var cacheManager = CacheManagers[(iindex % HASH_POOL_SIZE)];
                 string[] tokens = new SessionServer().GetTokens(id) ?? new String[0];
-                foreach (string temptoken in tokens)
+                lock (cacheManager.SyncObject)
                 {
-                    CacheProperty property = cacheManager.GetProperty(id, temptoken);
-                    if (property.Expires > 0)
-                        list.Add(property);
+                    foreach (string temptoken in tokens)
+                    {
+                        CacheProperty property = cacheManager.GetProperty(id, temptoken);
+                        if (property.Expires > 0)
+                            list.Add(property);
+                    }
                 }
             }
             else
@@ -235,7 +238,8 @@ namespace Jalnevia.SessionServer
             CacheProperty[][] alltokenlist = new CacheProperty[HASH_POOL_SIZE][];
             for (int i = 0; i < HASH_POOL_SIZE; i++)
             {
-                alltokenlist[i] = CacheManagers[i].GetLastProperty(size);
+                lock (CacheManagers[i].SyncObject)
+                    alltokenlist[i] = CacheManagers[i].GetLastProperty(size);
             }
 
             for (int s = 0; s < size && list.Count < size; s++)

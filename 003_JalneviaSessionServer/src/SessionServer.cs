@@ -70,7 +70,10 @@ namespace Jalnevia.SessionServer
         {
             int iindex = HashHelper.GetHashCode(id);
             CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
-            return cacheManager.GetTokens(id);
+            lock (cacheManager.SyncObject)
+            {
+                return cacheManager.GetTokens(id);
+            }
         }
 
 
@@ -155,7 +158,10 @@ namespace Jalnevia.SessionServer
             byte[] result = null;
             if (datas != null)
             {
-                datas.TryGetValue(key, out result);
+                lock (datas)
+                {
+                    datas.TryGetValue(key, out result);
+                }
             }
             return result;
         }

@@ -54,5 +54,30 @@ namespace Jalnevia.Tests
             Assert.True(cache.Refresh(1, "t"));
             Assert.Equal(0, cache.CleanExpired());
         }
+
+        [Fact]
+        public void GetDataFindsItsKeyWhileOtherKeysOfTheSessionAreSetAndRemoved()
+        {
+            Program.CacheManagers = Enumerable.Range(0, Program.HASH_POOL_SIZE).Select(i => new CacheManager(60)).ToArray();
+            var server = new Jalnevia.SessionServer.SessionServer();
+            server.AddSession(1, "t");
+            server.SetData(1, "t", "keep", new byte[] { 1 });
+            bool done = false;
+            var writer = new Thread(() =>
+            {
+                for (int n = 0; !done; n++)
+                {
+                    server.SetData(1, "t", "k" + n % 6, new byte[0]);
+                    server.RemoveData(1, "t", "k" + n % 6);
+                }
+            });
+            writer.Start();
+            int misses = 0;
+            for (var until = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < until; )
+                if (server.GetData(1, "t", "keep") == null) misses++;
+            done = true;
+            writer.Join();
+            Assert.Equal(0, misses);
+        }
     }
 }
