@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Jalnevia.Scheduler;
 using Xunit;
@@ -17,14 +18,17 @@ namespace Jalnevia.Tests
             using (var host = SchedulerFixture.Start(SchedulerFixture.Task("Queued", "", "greeting", "configured"), "", first + ";" + second))
             {
                 Assert.True(host.WaitFor("started"), host.Output);
-                Func<string, bool> logged = text => SpinWait.SpinUntil(() => host.Log("Queued").Contains(text), 20000);
+                // A run has ended once the host logs its trigger's completion; a message that
+                // comes before that finds the task running and is vetoed.
+                Func<string, int, bool> ran = (text, runs) => SpinWait.SpinUntil(() => host.Log("Queued").Contains(text)
+                    && Regex.Matches(host.Output, @"\[TriggerComplete\]").Count == runs, 20000);
 
                 Client.TriggerByQueue(first, "Queued", new Dictionary<string, string> { ["greeting"] = "one" });
-                Assert.True(logged("Queued (Message) says: one"), host.Output);
+                Assert.True(ran("Queued (Message) says: one", 1), host.Output);
                 Client.TriggerByQueue(second, "Queued", new Dictionary<string, string> { ["greeting"] = "two" });
-                Assert.True(logged("Queued (Message) says: two"), host.Output);
+                Assert.True(ran("Queued (Message) says: two", 2), host.Output);
                 Client.TriggerByQueue(first, "Queued", new Dictionary<string, string> { ["greeting"] = "three" });
-                Assert.True(logged("Queued (Message) says: three"), host.Output);
+                Assert.True(ran("Queued (Message) says: three", 3), host.Output);
             }
         }
 
