@@ -1,4 +1,4 @@
-// Stand-in for the Quartz.NET 1.x job types that the scheduler (002) calls, written from its
+// Stand-in for the Quartz.NET 1.x job types that Jalnevia.Scheduler calls, written from its
 // callers; each hands its work on to the served Quartz 3 (extern alias Q3).
 extern alias Q3;
 using System;

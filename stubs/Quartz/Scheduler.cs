@@ -1,4 +1,4 @@
-// Stand-in for the Quartz.NET 1.x scheduler API that the scheduler (002) calls, written from its
+// Stand-in for the Quartz.NET 1.x scheduler API that Jalnevia.Scheduler calls, written from its
 // callers; each call is handed on to the served Quartz 3 (extern alias Q3) and waited for.
 extern alias Q3;
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the Quartz.NET 1.x triggers that the scheduler (002) calls, written from its
+// Stand-in for the Quartz.NET 1.x triggers that Jalnevia.Scheduler calls, written from its
 // callers; each wraps a Quartz 3 trigger (extern alias Q3), which does the scheduling arithmetic.
 extern alias Q3;
 using System;
