@@ -40,9 +40,9 @@ namespace Jalnevia.SessionServer
         {
             string key = id + "-" + token;
             int hashCode = HashHelper.GetHashCode(key);
-            int iindex = hashCode % size;
+            int bucket = hashCode % size;
             uint ts = (uint)Environment.TickCount;
-            for (int i = buckets[iindex] - 1; i >= 0; i = nexts[i])
+            for (int i = buckets[bucket] - 1; i >= 0; i = nexts[i])
             {
                 if (hashCodes[i] == hashCode && keys[i] == key)
                 {
@@ -65,23 +65,23 @@ namespace Jalnevia.SessionServer
         {
             string key = id + "-" + token;
             int hashCode = HashHelper.GetHashCode(key);
-            int iindex = hashCode % size;
-            for (int i = buckets[iindex] - 1, last = -1; i >= 0; last = i, i = nexts[i])
+            int bucket = hashCode % size;
+            for (int i = buckets[bucket] - 1, last = -1; i >= 0; last = i, i = nexts[i])
             {
                 if (hashCodes[i] == hashCode && keys[i] == key)
                 {
-                    if (last < 0) buckets[iindex] = nexts[i] + 1;
+                    if (last < 0) buckets[bucket] = nexts[i] + 1;
                     else nexts[last] = nexts[i];
 
-                    string[] tokens1 = null;
-                    tokenList.TryGetValue(ids[i], out tokens1);
-                    if (tokens1 != null)
+                    string[] idTokens = null;
+                    tokenList.TryGetValue(ids[i], out idTokens);
+                    if (idTokens != null)
                     {
-                        tokens1 = TokenHelper.Remove(tokens1, this.tokens[i]);
-                        if (tokens1 == null || tokens1.Length == 0)
+                        idTokens = TokenHelper.Remove(idTokens, this.tokens[i]);
+                        if (idTokens == null || idTokens.Length == 0)
                             tokenList.Remove(ids[i]);
                         else
-                            tokenList[ids[i]] = tokens1;
+                            tokenList[ids[i]] = idTokens;
                     }
 
                     hashCodes[i] = -1;
@@ -112,8 +112,8 @@ namespace Jalnevia.SessionServer
         {
             string key = id + "-" + token;
             int hashCode = HashHelper.GetHashCode(key);
-            int iindex = hashCode % size;
-            for (int i = buckets[iindex] - 1; i >= 0; i = nexts[i])
+            int bucket = hashCode % size;
+            for (int i = buckets[bucket] - 1; i >= 0; i = nexts[i])
             {
                 if (hashCodes[i] == hashCode && keys[i] == key)
                 {
@@ -134,18 +134,18 @@ namespace Jalnevia.SessionServer
                 if (lastIndex == size)
                 {
                     ResetCapacity();
-                    iindex = hashCode % size;
+                    bucket = hashCode % size;
                 }
                 index = lastIndex;
                 lastIndex++;
             }
 
             //set id deps token
-            string[] tokens1 = null;
-            if (tokenList.TryGetValue(id, out tokens1))
+            string[] idTokens = null;
+            if (tokenList.TryGetValue(id, out idTokens))
             {
-                tokens1 = TokenHelper.Append(tokens1, token);
-                tokenList[id] = tokens1;
+                idTokens = TokenHelper.Append(idTokens, token);
+                tokenList[id] = idTokens;
             }
             else
                 tokenList.Add(id, new string[] { token });
@@ -158,9 +158,9 @@ namespace Jalnevia.SessionServer
             ids[index] = id;
             tokens[index] = token;
 
-            nexts[index] = buckets[iindex] - 1;
+            nexts[index] = buckets[bucket] - 1;
             expires[index] = (uint)Environment.TickCount + TIMEOUT;
-            buckets[iindex] = index + 1;
+            buckets[bucket] = index + 1;
             count++;
 
             return 2;
@@ -168,9 +168,9 @@ namespace Jalnevia.SessionServer
 
         public string[] GetTokens(long id)
         {
-            string[] tokens1 = null;
-            tokenList.TryGetValue(id, out tokens1);
-            return tokens1;
+            string[] idTokens = null;
+            tokenList.TryGetValue(id, out idTokens);
+            return idTokens;
         }
 
         void ResetCapacity()
@@ -199,12 +199,12 @@ namespace Jalnevia.SessionServer
             Array.Copy(tokens, 0, n_tokens, 0, lastIndex);
 
             int[] n_buckets = new int[new_size];
-            int iindex = 0;
+            int bucket = 0;
             for (int i = 0; i < lastIndex; i++)
             {
-                iindex = n_hashCodes[i] % new_size;
-                n_nexts[i] = n_buckets[iindex] - 1;
-                n_buckets[iindex] = i + 1;
+                bucket = n_hashCodes[i] % new_size;
+                n_nexts[i] = n_buckets[bucket] - 1;
+                n_buckets[bucket] = i + 1;
             }
 
             buckets = n_buckets;
@@ -244,9 +244,9 @@ namespace Jalnevia.SessionServer
         {
             string key = id + "-" + token;
             int hashCode = HashHelper.GetHashCode(key);
-            int iindex = hashCode % size;
+            int bucket = hashCode % size;
             Dictionary<string, byte[]> _datas = null;
-            for (int i = buckets[iindex] - 1; i >= 0; i = nexts[i])
+            for (int i = buckets[bucket] - 1; i >= 0; i = nexts[i])
             {
                 if (hashCodes[i] == hashCode && keys[i] == key)
                 {
@@ -266,8 +266,8 @@ namespace Jalnevia.SessionServer
             CacheProperty item = new CacheProperty();
             string key = id + "-" + token;
             int hashCode = HashHelper.GetHashCode(key);
-            int iindex = hashCode % size;
-            for (int i = buckets[iindex] - 1; i >= 0; i = nexts[i])
+            int bucket = hashCode % size;
+            for (int i = buckets[bucket] - 1; i >= 0; i = nexts[i])
             {
                 if (hashCodes[i] == hashCode && keys[i] == key)
                 {

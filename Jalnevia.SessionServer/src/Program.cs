@@ -61,7 +61,7 @@ namespace Jalnevia.SessionServer
 
         void CleanHandler(object userState)
         {
-            var wt = ((LogManager)userState).Message;
+            var writer = ((LogManager)userState).Message;
 
             while (true)
             {
@@ -73,7 +73,7 @@ namespace Jalnevia.SessionServer
                     cleanTotal += CacheManagers[i].CleanExpired();
                 }
 
-                wt.WriteTimeLine("Clean: " + cleanTotal);
+                writer.WriteTimeLine("Clean: " + cleanTotal);
             }
         }
 
@@ -117,8 +117,8 @@ namespace Jalnevia.SessionServer
                     case "remove":
                         if (token == "")
                         {
-                            String[] tokens1 = new SessionServer().GetTokens(id) ?? new String[0];
-                            foreach (string temptoken in tokens1)
+                            String[] idTokens = new SessionServer().GetTokens(id) ?? new String[0];
+                            foreach (string temptoken in idTokens)
                             {
                                 new SessionServer().RemoveSession(id, temptoken);
                             }
@@ -185,8 +185,8 @@ namespace Jalnevia.SessionServer
             if (id > 0)
             {
                 list = new List<CacheProperty>();
-                int iindex = HashHelper.GetHashCode(id);
-                var cacheManager = CacheManagers[(iindex % HASH_POOL_SIZE)];
+                int hashCode = HashHelper.GetHashCode(id);
+                var cacheManager = CacheManagers[hashCode % HASH_POOL_SIZE];
                 string[] tokens = new SessionServer().GetTokens(id) ?? new String[0];
                 lock (cacheManager.SyncObject)
                 {
@@ -202,20 +202,20 @@ namespace Jalnevia.SessionServer
                 list = GetPropertys(size);
 
             uint ts = (uint)Environment.TickCount;
-            string ip = "";
+            string expiresText = "";
             foreach (CacheProperty cacheProperty in list)
             {
                 if (cacheProperty.Expires - ts - 1 >= cfgExpires * 1000)
-                    ip = "Expired";
+                    expiresText = "Expired";
                 else
-                    ip = ((cacheProperty.Expires - ts) / 1000).ToString();
+                    expiresText = ((cacheProperty.Expires - ts) / 1000).ToString();
 
                 html.AppendLine("<tbody>");
                 html.AppendLine("<tr>");
                 html.AppendLine("<td align=\"left\"><a href=\"?id=" + cacheProperty.Id + "&act=search\" target=\"_self\">" + cacheProperty.Id + "</a></td>");
                 html.AppendLine("<td align=\"left\">" + WebUtility.HtmlEncode(cacheProperty.Token) + "</td>");
                 html.AppendLine("<td align=\"center\">" + (cacheProperty.DataTotal != 0 ? cacheProperty.DataTotal.ToString() : "-") + "</td>");
-                html.AppendLine("<td align=\"center\">" + ip + "</td>");
+                html.AppendLine("<td align=\"center\">" + expiresText + "</td>");
                 html.AppendLine("<td align=\"center\"><a href=\"?id=" + cacheProperty.Id + "&token=" + WebUtility.HtmlEncode(WebUtility.UrlEncode(cacheProperty.Token)) + "&act=remove\" target=\"_self\">Remove</a></td>");
                 html.AppendLine("</tr>");
                 html.AppendLine("</tbody>");

@@ -9,8 +9,8 @@ namespace Jalnevia.SessionServer
 
         public bool AddSession(long id, string token)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
 
             int result = 0;
             lock (cacheManager.SyncObject)
@@ -37,8 +37,8 @@ namespace Jalnevia.SessionServer
 
         public bool RemoveSession(long id, string token)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
             bool result = false;
             lock (cacheManager.SyncObject)
             {
@@ -49,8 +49,8 @@ namespace Jalnevia.SessionServer
 
         public int Kill(long id)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
             int total = 0;
             lock (cacheManager.SyncObject)
             {
@@ -68,8 +68,8 @@ namespace Jalnevia.SessionServer
 
         public string[] GetTokens(long id)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
             lock (cacheManager.SyncObject)
             {
                 return cacheManager.GetTokens(id);
@@ -79,8 +79,8 @@ namespace Jalnevia.SessionServer
 
         public bool Refresh(long id, string token)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
             bool result = false;
             lock (cacheManager.SyncObject)
             {
@@ -91,8 +91,8 @@ namespace Jalnevia.SessionServer
 
         public bool AddData(long id, string token, string key, byte[] data)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
             Dictionary<string, byte[]> datas = null;
             lock (cacheManager.SyncObject)
             {
@@ -118,8 +118,8 @@ namespace Jalnevia.SessionServer
 
         public bool SetData(long id, string token, string key, byte[] data)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
             Dictionary<string, byte[]> datas = null;
             lock (cacheManager.SyncObject)
             {
@@ -148,8 +148,8 @@ namespace Jalnevia.SessionServer
 
         public byte[] GetData(long id, string token, string key)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
             Dictionary<string, byte[]> datas = null;
             lock (cacheManager.SyncObject)
             {
@@ -168,8 +168,8 @@ namespace Jalnevia.SessionServer
 
         public bool RemoveData(long id, string token, string key)
         {
-            int iindex = HashHelper.GetHashCode(id);
-            CacheManager cacheManager = Program.CacheManagers[iindex % Program.HASH_POOL_SIZE];
+            int hashCode = HashHelper.GetHashCode(id);
+            CacheManager cacheManager = Program.CacheManagers[hashCode % Program.HASH_POOL_SIZE];
             Dictionary<string, byte[]> datas = null;
             lock (cacheManager.SyncObject)
             {
