@@ -34,12 +34,11 @@ namespace Jalnevia.Scheduler
                 }
             }
             this.Name = context.JobDetail.Name;
-            using (Process process = Process = new Process())
+            using (Process = new Process())
             {
                 try
                 {
-                    bool r = TaskExecutor.Execute(Process, Name, executeType, parameters) == 0;
-                    context.Result = new JobResult() { Successed = r, Message = this.message };
+                    context.Result = new JobResult() { Successed = TaskExecutor.Execute(Process, Name, executeType, parameters) == 0, Message = this.message };
                 }
                 catch (Exception ex)
                 {

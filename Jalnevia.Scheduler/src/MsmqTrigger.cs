@@ -70,7 +70,7 @@ namespace Jalnevia.Scheduler
                 try
                 {
                     message.Formatter = new BinaryMessageFormatter();
-                    jobparameters = (System.Collections.Generic.Dictionary<string, string>)message.Body;
+                    jobparameters = (Dictionary<string, string>)message.Body;
                 }
                 catch (Exception ex)
                 {

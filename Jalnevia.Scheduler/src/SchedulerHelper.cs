@@ -28,7 +28,7 @@ namespace Jalnevia.Scheduler
         /// <returns></returns>
         static bool Execute(string[] args)
         {
-            string filename = string.Join(" ", args);
+            string commandLine = string.Join(" ", args);
             var cmdArgs = Arguments.Parse(args);
             string name;
             cmdArgs.TryGetValue("name", out name);
@@ -43,7 +43,7 @@ namespace Jalnevia.Scheduler
             bool parent = cmdArgs.Remove("scheduler");
             if (string.IsNullOrEmpty(name))
             {
-                Console.WriteLine("参数错误，必须包含任务名称参数(name),(参数：{0})", filename);
+                Console.WriteLine("参数错误，必须包含任务名称参数(name),(参数：{0})", commandLine);
                 return false;
             }
             try
@@ -53,22 +53,22 @@ namespace Jalnevia.Scheduler
             catch
             {
                 executeType = ExecuteType.Manual;
-                Console.WriteLine("警告，任务执行方式参数有误(type:{0})，将使用手动方式运行。(参数：{1})", type, filename);
+                Console.WriteLine("警告，任务执行方式参数有误(type:{0})，将使用手动方式运行。(参数：{1})", type, commandLine);
             }
-            bool r = true;
+            bool success = true;
             using (LogManager logger = new LogManager(name) { ToConsole = !parent })
             {
                 try
                 {
-                    r = ExecuteTask(name, executeType, cmdArgs, logger);
+                    success = ExecuteTask(name, executeType, cmdArgs, logger);
                 }
                 catch (Exception ex)
                 {
-                    r = false;
+                    success = false;
                     logger.Exception(ex);
                 }
             }
-            return r;
+            return success;
         }
 
         /// <summary>
@@ -103,7 +103,6 @@ namespace Jalnevia.Scheduler
             }
             string message = null;
             Stopwatch sw = Stopwatch.StartNew();
-            sw.Start();
             try
             {
                 task.Execute(context);

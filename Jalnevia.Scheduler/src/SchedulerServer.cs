@@ -10,7 +10,7 @@ namespace Jalnevia.Scheduler
 {
     class SchedulerServer
     {
-        private static readonly string manualTemplete = ResourceHelper.GetText("Jalnevia.Scheduler.manual.html");
+        private static readonly string manualTemplate = ResourceHelper.GetText("Jalnevia.Scheduler.manual.html");
 
         private SchedulerService schedulerService;
         private ServiceContext ServiceContext;
@@ -163,7 +163,7 @@ namespace Jalnevia.Scheduler
                     break;
                 case "trigger":
                     if (string.IsNullOrEmpty(name)) return HttpStatusCode.NotFound;
-                    schedulerService.Scheduler.TriggerJob(name, Job.JobDefaultGroup, new Quartz.JobDataMap() { { "ExecuteType", ExecuteType.Trigger } });
+                    schedulerService.Scheduler.TriggerJob(name, Job.JobDefaultGroup, new JobDataMap() { { "ExecuteType", ExecuteType.Trigger } });
                     this.ServiceContext.Logger.Message.WriteTimeLine("Scheduler Trigger {0}.", name);
                     break;
                 case "manual":
@@ -217,7 +217,7 @@ namespace Jalnevia.Scheduler
             {
                 sb.AppendFormat("{0}:<input type=\"text\" name=\"{0}\" value=\"{1}\" /><br />", HtmlEncode(parameter.Key), HtmlEncode(parameter.Value)); sb.AppendLine();
             }
-            httpServerContext.Content = manualTemplete.Replace("{taskname}", taskname).Replace("{parameters}", sb.ToString()).Replace("{ServiceName}",ServiceContext.Setting.ServiceName);
+            httpServerContext.Content = manualTemplate.Replace("{taskname}", taskname).Replace("{parameters}", sb.ToString()).Replace("{ServiceName}",ServiceContext.Setting.ServiceName);
             return HttpStatusCode.OK;
         }
 

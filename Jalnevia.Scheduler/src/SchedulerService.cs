@@ -20,13 +20,13 @@ namespace Jalnevia.Scheduler
     /// </summary>
     public class SchedulerService : IService, IDisposable
     {
-        private static readonly string statusTempletes = ResourceHelper.GetText("Jalnevia.Scheduler.status.html");
+        private static readonly string statusTemplate = ResourceHelper.GetText("Jalnevia.Scheduler.status.html");
 
         private int processId;
         private IJobListener jobListener;
         private ITriggerListener triggerListener;
 
-        private MsmqTrigger msmqProcess;
+        private MsmqTrigger msmqTrigger;
 
         /// <summary>
         /// 调度器由框架初始化后使用本类属性获取
@@ -137,7 +137,7 @@ namespace Jalnevia.Scheduler
             Scheduler.Start();
 
             // 消息队列监听线程启动
-            msmqProcess = new MsmqTrigger(this);
+            msmqTrigger = new MsmqTrigger(this);
 
             serviceContext.Logger.Message.WriteTimeLine("Scheduler Started.");
         }
@@ -152,7 +152,7 @@ namespace Jalnevia.Scheduler
             Scheduler.Standby();
 
             // 消息队列监听线程停止
-            msmqProcess.Dispose();
+            msmqTrigger.Dispose();
 
             serviceContext.Logger.Message.WriteTimeLine("Scheduler Stop.");
         }
@@ -236,7 +236,7 @@ namespace Jalnevia.Scheduler
 
             // The template placeholders are replaced verbatim; a subclass that returns HTML from
             // the custom hooks has it inserted as-is.
-            return statusTempletes.Replace("{custom button}", customButton).Replace("{custom content}", customContent);
+            return statusTemplate.Replace("{custom button}", customButton).Replace("{custom content}", customContent);
         }
 
         protected virtual string CustomStatusContent()
@@ -341,7 +341,7 @@ namespace Jalnevia.Scheduler
             // Durable keeps the job stored even when all its triggers have ended or none are
             // defined.
             taskDetail.Durable = true;
-            taskDetail.Group = "DEFAULT";
+            taskDetail.Group = Job.JobDefaultGroup;
             taskDetail.Description = taskInfo.Description;
             Scheduler.AddJob(taskDetail, false);
 
