@@ -31,20 +31,20 @@ namespace Jalnevia.Scheduler
         {
             if (string.IsNullOrEmpty(queuePath)) throw new ArgumentNullException("queuePath");
             if(string.IsNullOrEmpty(name)) throw new ArgumentNullException("name");
-            Dictionary<string, string> p = new Dictionary<string, string>(5);
-            p.Add("name", name);
+            Dictionary<string, string> body = new Dictionary<string, string>(5);
+            body.Add("name", name);
             if (parameters != null && parameters.Count > 0)
             {
                 if (parameters.ContainsKey("name")) throw new ArgumentOutOfRangeException("parameters", @"parameters not allowed contain ""name""");
                 foreach (KeyValuePair<string, string> k in parameters)
                 {
-                    p.Add(k.Key, k.Value);
+                    body.Add(k.Key, k.Value);
                 }
             }
             using (MessageQueue queue = new MessageQueue(queuePath))
             {
                 queue.Formatter = new BinaryMessageFormatter();
-                queue.Send(p);
+                queue.Send(body);
             }
             
         }

@@ -172,12 +172,5 @@ namespace Jalnevia.Scheduler
         {
             return Path.Combine(root, file);
         }
-
-
-
-
-
-
-
     }
 }
